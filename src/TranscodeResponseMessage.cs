@@ -169,9 +169,7 @@ namespace Nordetra.Video.Service.Interface
                     throw new Exception(string.Format("fileName {0} is outside the data folder", result.FileName));
                 }
 
-                // OpenWrite does not truncate, so a shorter file over an existing one keeps the
-                // old trailing bytes.
-                using (var file = File.OpenWrite(result.FilePath))
+                using (var file = File.Create(result.FilePath))
                 {
                     while (reader.Read() && reader.TokenType != JsonToken.EndArray)
                     {

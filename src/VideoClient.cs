@@ -1,5 +1,5 @@
 using System;
-using System.Collections;
+using System.Collections.Generic;
 using RabbitMQ.Client;
 using Nordetra.Data;
 
@@ -27,7 +27,7 @@ namespace Nordetra.Video.Service.Interface
             }
 
             var factory = new ConnectionFactory();
-            factory.Protocol = global::RabbitMQ.Client.Protocols.FromEnvironment();
+            factory.Protocol = global::RabbitMQ.Client.Protocols.DefaultProtocol;
             factory.HostName = _rabbitMQUrl.Host;
             // Heartbeat in seconds, so dead connections are detected within a few intervals.
             factory.RequestedHeartbeat = 10;
@@ -41,7 +41,7 @@ namespace Nordetra.Video.Service.Interface
             // need only dispose the channel.
             connection.AutoClose = true;
 
-            Hashtable extraArgs = new Hashtable();
+            var extraArgs = new Dictionary<string, object>();
             // Queue arguments must match any existing declaration of this queue or QueueDeclare
             // fails.
             if (_rabbitMQUrl.XHaPolicy == XHaPolicy.All) { extraArgs["x-ha-policy"] = "all"; }

@@ -218,6 +218,10 @@ namespace Nordetra.Video.Service.Interface
             webreq.KeepAlive = true;
             // 30 minutes in milliseconds, allowing large file uploads.
             webreq.Timeout = 30 * 60 * 1000;
+            // The length is not known before the file is encoded, so the body is sent in chunks as
+            // it is written instead of being buffered in memory.
+            webreq.SendChunked = true;
+            webreq.AllowWriteStreamBuffering = false;
 
             using (var reqStream = webreq.GetRequestStream())
             {

@@ -15,6 +15,9 @@ namespace Nordetra.Video.Service.Interface.Tests
 
         string dataFolder { get { return Directory.CreateDirectory(Path.Combine(_root, "data")).FullName; } }
 
+        // Whether the last answer's body came in chunks as it was written, rather than buffered whole.
+        bool chunked;
+
         // Starts an HttpListener on 127.0.0.1 that reads one answer into the data folder and replies with status.
         Task<TranscodeResponseMessage> listen(int status, out string url)
         {
@@ -30,6 +33,7 @@ namespace Nordetra.Video.Service.Interface.Tests
             return Task.Run(() =>
             {
                 HttpListenerContext context = listener.GetContext();
+                chunked = context.Request.Headers["Transfer-Encoding"] == "chunked";
                 var received = TranscodeResponseMessage.ReadFrom(new JsonTextReader(new StreamReader(context.Request.InputStream)), folder);
                 context.Response.StatusCode = status;
                 context.Response.Close();
@@ -58,6 +62,7 @@ namespace Nordetra.Video.Service.Interface.Tests
             Assert.Equal(TranscodeStatus.Success, received.Status);
             Assert.Equal(OutputFormat.iPad, received.Format);
             Assert.False(File.Exists(path));
+            Assert.True(chunked);
         }
 
         [Fact]

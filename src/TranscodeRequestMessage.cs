@@ -1,8 +1,5 @@
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RabbitMQ.Client;
 using System;
-using System.CodeDom;
 using System.Linq;
 using System.Text;
 

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Threading;
 using System.Linq;
 
 namespace Nordetra.Video.Service.Interface

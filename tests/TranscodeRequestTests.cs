@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Nordetra.Data;
-using Nordetra.Video.Service.Interface;
 using RabbitMQ.Client;
 using Xunit;
 

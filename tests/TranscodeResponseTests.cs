@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Nordetra.Video.Service.Interface;
 using Xunit;
 
 namespace Nordetra.Video.Service.Interface.Tests

@@ -70,10 +70,10 @@ namespace Nordetra.Video.Service.Interface
         /// </summary>
         public static TranscodeRequestMessage FromByteArray(byte[] input)
         {
-            string jsonString = System.Text.Encoding.Unicode.GetString(input);
+            string jsonString = Encoding.Unicode.GetString(input);
             JObject parsed = JObject.Parse(jsonString);
 
-            TranscodeRequestMessage msg = new TranscodeRequestMessage(
+            return new TranscodeRequestMessage(
                 Guid.Parse(parsed["jobId"].Value<string>()),
                 parsed["inputUrl"].Value<string>(),
                 parsed["responseUrl"].Value<string>(),
@@ -81,8 +81,6 @@ namespace Nordetra.Video.Service.Interface
                 bool.Parse(parsed["enableGPUEncoding"].Value<string>()),
                 parsed["formats"].Select(x => (OutputFormat)Enum.Parse(typeof(OutputFormat), x.Value<string>())).ToArray(),
                 parsed["createThumbnail"].Value<bool>());
-
-            return msg;
         }
     }
 }

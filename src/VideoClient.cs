@@ -27,7 +27,7 @@ namespace Nordetra.Video.Service.Interface
             }
 
             var factory = new ConnectionFactory();
-            factory.Protocol = global::RabbitMQ.Client.Protocols.DefaultProtocol;
+            factory.Protocol = Protocols.DefaultProtocol;
             factory.HostName = _rabbitMQUrl.Host;
             // Heartbeat in seconds, so dead connections are detected within a few intervals.
             factory.RequestedHeartbeat = 10;
